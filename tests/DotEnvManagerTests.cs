@@ -10,19 +10,23 @@ namespace Tests
     {
         private readonly string startDir = Environment.CurrentDirectory;
         private readonly string folder = Helpers.NewFolder();
-        private readonly MessageBoxCloser boxes = new MessageBoxCloser();
+        private MessageBoxCloser boxes;
         private MainForm form;
 
         public DotEnvManagerTests()
         {
             // The program reads and writes .env in the folder that it is started from.
             Environment.CurrentDirectory = folder;
+            Ui.Run(() => boxes = new MessageBoxCloser());
         }
 
         public void Dispose()
         {
-            form?.Dispose();
-            boxes.Dispose();
+            Ui.Run(() =>
+            {
+                form?.Dispose();
+                boxes.Dispose();
+            });
             Environment.CurrentDirectory = startDir;
         }
 
@@ -35,13 +39,13 @@ namespace Tests
             return form;
         }
 
-        private T Field<T>(string name) => (T)typeof(MainForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+        private T Field<T>(string name) => Helpers.Field<T>(form, name);
 
         private const string AccessEnv = "VERSION=1.2.0\n# comment\nAPP_MODE=demo\nMODE=ACCESS\nBUSY_EXE_PATH=C:\\\\Busy\\\\Busy.exe\n" +
             "BUSY_COMPANY_DATA_PATH=D:\\\\Data\\\\Comp0001\nMSSQL_SERVER_NAME=SQL01\nAUTH_TOKEN=abc=def\nBUSY_COMPANY_CODE=Comp0001\n";
 
         [Fact]
-        public void LoadShowsTheValuesAndTheModePanel()
+        public void LoadShowsTheValuesAndTheModePanel() => Ui.Run(() =>
         {
             Open(AccessEnv);
 
@@ -52,11 +56,11 @@ namespace Tests
             Assert.Equal("Comp0001", Field<TextBox>("txtAppDataPath").Text);
             Assert.True(Field<Panel>("pnlAccess").Visible);
             Assert.False(Field<Panel>("pnlMSSQL").Visible);
-            Assert.Empty(boxes.Captions);
-        }
+            Assert.Empty(boxes.Texts);
+        });
 
         [Fact]
-        public void SwitchingTheModeShowsTheOtherPanel()
+        public void SwitchingTheModeShowsTheOtherPanel() => Ui.Run(() =>
         {
             Open(AccessEnv);
 
@@ -64,10 +68,10 @@ namespace Tests
 
             Assert.True(Field<Panel>("pnlMSSQL").Visible);
             Assert.False(Field<Panel>("pnlAccess").Visible);
-        }
+        });
 
         [Fact]
-        public void SaveWritesTheChosenModesKeysAndKeepsTheOthers()
+        public void SaveWritesTheChosenModesKeysAndKeepsTheOthers() => Ui.Run(() =>
         {
             Open(AccessEnv);
             Field<TextBox>("txtAccessPath").Text = @"E:\New";
@@ -81,21 +85,21 @@ namespace Tests
             Assert.Contains(@"BUSY_EXE_PATH=C:\\Busy\\Busy.exe", saved);
             Assert.Contains(@"BUSY_COMPANY_DATA_PATH=E:\\New", saved);
             Assert.Contains("MSSQL_SERVER_NAME=SQL01", saved);
-            Assert.Equal(new[] { "Success" }, boxes.Captions);
-        }
+            Assert.Equal(new[] { ".env file saved successfully!" }, boxes.Texts);
+        });
 
         [Fact]
-        public void WithoutEnvFileAnErrorIsShownAndSaveCreatesIt()
+        public void WithoutEnvFileAnErrorIsShownAndSaveCreatesIt() => Ui.Run(() =>
         {
             Open(null);
 
-            Assert.Equal(new[] { "Error" }, boxes.Captions);
+            Assert.Equal(new[] { ".env file not found at .env" }, boxes.Texts);
             Assert.Equal("", Field<TextBox>("txtBusyExePath").Text);
 
             Field<TextBox>("txtAuthToken").Text = "tok";
             Field<Button>("btnSaveEnv").PerformClick();
 
             Assert.Contains("AUTH_TOKEN=tok", File.ReadAllLines(".env"));
-        }
+        });
     }
 }

@@ -7,6 +7,22 @@ namespace BelbeTra
     using System.Runtime.InteropServices;
     using System.Windows.Forms;
 
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            var form = new MainForm();
+            // Mono raises Load while it creates the window, before the form records the thread
+            // that owns it, and the task output's Invoke would then run on the output thread.
+            // The window is created here, before Load, so that those calls are marshalled.
+            _ = form.Handle;
+            Application.Run(form);
+        }
+    }
+
     public class MainForm : Form
     {
         private NotifyIcon notifyIcon;
