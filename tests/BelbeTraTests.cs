@@ -17,7 +17,7 @@ namespace Tests
         private readonly string folder = Helpers.NewFolder();
         private readonly string appData = Helpers.NewFolder();
         private MessageBoxCloser boxes;
-        private readonly List<int> taskPids = new List<int>();
+        private readonly List<int> startedPids = new List<int>();
         private MainForm form;
 
         public BelbeTraTests()
@@ -37,7 +37,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (int pid in taskPids)
+            foreach (int pid in startedPids)
                 try { Process.GetProcessById(pid).Kill(); } catch (Exception) { }
             // The form stays alive, only hidden, so the output of a killed task still has a
             // window to log into; its timers tick only after half an hour.
@@ -67,7 +67,7 @@ namespace Tests
         {
             Assert.True(Helpers.WaitFor(() => File.Exists("pid.txt")));
             int pid = int.Parse(File.ReadAllText("pid.txt"));
-            taskPids.Add(pid);
+            startedPids.Add(pid);
             return pid;
         }
 
@@ -142,7 +142,7 @@ namespace Tests
             Click("btnDashboard");
 
             Assert.True(Helpers.WaitFor(() => managers().Except(before).Any()));
-            taskPids.AddRange(managers().Except(before));
+            startedPids.AddRange(managers().Except(before));
             Assert.Empty(boxes.Texts);
         });
 
