@@ -9,12 +9,15 @@ The reply to GET /api/v6/?action=checkUpdate is computed from that folder, and t
 under /api/v6/setups/ and /api/v6/setups/Console/.
 
 LanvoLix reaches it as an HTTP proxy (http_proxy and https_proxy), so the addresses in its code stay
-as they are. CONNECT is refused, so its HTTPS try fails at once and it falls back to HTTP.
+as they are. It serves HTTPS alone: each CONNECT tunnel is answered with TLS under the certificate
+given, which LanvoLix must trust, and a plain HTTP request is refused.
 
-Usage: python3 stubs/update_server.py RELEASE_FOLDER [PORT]   (on 127.0.0.1; port 8080 by default)
+Usage: python3 stubs/update_server.py RELEASE_FOLDER CERT_FILE KEY_FILE [PORT]
+       (on 127.0.0.1; port 8080 by default)
 """
 import json
 import os
+import ssl
 import sys
 import urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -27,10 +30,22 @@ def files(folder):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+    tls = False
+
     def do_CONNECT(self):
-        self.send_error(405, "CONNECT is not supported")
+        self.send_response(200)
+        self.end_headers()
+        self.connection = context.wrap_socket(self.connection, server_side=True)
+        self.rfile = self.connection.makefile("rb")
+        self.wfile = self.connection.makefile("wb", buffering=0)
+        self.tls = True
+        self.close_connection = False
 
     def do_GET(self):
+        if not self.tls:
+            self.send_error(403, "Plain HTTP is not served")
+            return
         url = urllib.parse.urlsplit(self.path)
         path = urllib.parse.unquote(url.path)
         if path == "/api/v6/" and urllib.parse.parse_qs(url.query).get("action") == ["checkUpdate"]:
@@ -61,6 +76,8 @@ class Handler(BaseHTTPRequestHandler):
 
 if __name__ == "__main__":
     release = os.path.realpath(sys.argv[1])
-    port = int(sys.argv[2]) if len(sys.argv) > 2 else 8080
+    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    context.load_cert_chain(sys.argv[2], sys.argv[3])
+    port = int(sys.argv[4]) if len(sys.argv) > 4 else 8080
     print(f"Update server stand-in for {release} on 127.0.0.1:{port}", flush=True)
     ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()

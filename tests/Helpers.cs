@@ -45,9 +45,12 @@ namespace Tests
         }
 
         // Runs a program of the suite as a user runs it: through Mono, in the given folder.
-        public static (int exitCode, string output) Run(string exe, string args, string workDir, IDictionary<string, string> env = null)
+        public static (int exitCode, string output) Run(string exe, string args, string workDir, IDictionary<string, string> env = null) =>
+            Exec("mono", "\"" + Path.Combine(Bin, exe) + "\" " + args, workDir, env);
+
+        public static (int exitCode, string output) Exec(string file, string args, string workDir, IDictionary<string, string> env = null)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, exe) + "\" " + args)
+            var info = new ProcessStartInfo(file, args)
             {
                 WorkingDirectory = workDir,
                 UseShellExecute = false,

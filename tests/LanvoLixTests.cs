@@ -8,12 +8,13 @@ using Xunit;
 namespace Tests
 {
     // LanvoLix run as a user runs it, in an install folder, against the update server stand-in
-    // in stubs/, which it reaches through the proxy variables.
+    // in stubs/, which it reaches through the proxy variables and trusts in its own Mono store.
     public class LanvoLixTests : IDisposable
     {
         private readonly string root = Helpers.NewFolder();
         private readonly string install;
         private readonly string release;
+        private readonly Dictionary<string, string> env;
         private readonly int port = Helpers.FreePort();
         private readonly List<Process> started = new List<Process>();
 
@@ -22,6 +23,14 @@ namespace Tests
             install = Directory.CreateDirectory(Path.Combine(root, "install")).FullName;
             release = Directory.CreateDirectory(Path.Combine(root, "release")).FullName;
             File.WriteAllText(Path.Combine(install, ".env"), "AUTH_TOKEN=abc\nVERSION=1.0.0\nMODE=MSSQL\n");
+            env = new Dictionary<string, string>
+            {
+                ["http_proxy"] = "http://127.0.0.1:" + port,
+                ["https_proxy"] = "http://127.0.0.1:" + port,
+                ["XDG_CONFIG_HOME"] = Path.Combine(root, "config"),
+                // Lets a backslash in a file name act as a separator, as on Windows.
+                ["MONO_IOMAP"] = "all"
+            };
         }
 
         public void Dispose()
@@ -41,7 +50,10 @@ namespace Tests
         private void StartServer()
         {
             string stub = Path.Combine(Helpers.Bin, "..", "..", "..", "..", "stubs", "update_server.py");
-            Start("python3", $"\"{stub}\" \"{release}\" {port}");
+            string cert = Path.Combine(root, "cert.pem"), key = Path.Combine(root, "key.pem");
+            Helpers.Exec("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=updates.example -addext subjectAltName=DNS:updates.example -keyout \"{key}\" -out \"{cert}\"", root);
+            Helpers.Exec("cert-sync", $"--user \"{cert}\"", root, env);
+            Start("python3", $"\"{stub}\" \"{release}\" \"{cert}\" \"{key}\" {port}");
             for (int tries = 0; ; tries++)
             {
                 try { new TcpClient("127.0.0.1", port).Close(); return; }
@@ -49,13 +61,7 @@ namespace Tests
             }
         }
 
-        private string RunLanvoLix() => Helpers.Run("LanvoLix.exe", "", install, new Dictionary<string, string>
-        {
-            ["http_proxy"] = "http://127.0.0.1:" + port,
-            ["https_proxy"] = "http://127.0.0.1:" + port,
-            // Lets a backslash in a file name act as a separator, as on Windows.
-            ["MONO_IOMAP"] = "all"
-        }).output;
+        private string RunLanvoLix() => Helpers.Run("LanvoLix.exe", "", install, env).output;
 
         [Fact]
         public void UpdateStopsTheProgramsDownloadsTheFilesAndWritesTheVersion()
@@ -76,7 +82,7 @@ namespace Tests
 
             string output = RunLanvoLix();
 
-            Assert.Contains("Fetched data successfully via HTTP.", output);
+            Assert.Contains("Fetched data successfully via HTTPS.", output);
             Assert.Contains("Update completed. New version: 2.0.0", output);
             Assert.True(named.WaitForExit(5000));
             Assert.True(task.WaitForExit(5000));
@@ -87,6 +93,21 @@ namespace Tests
             Assert.Equal(new[] { "AUTH_TOKEN=abc", "VERSION=2.0.0", "MODE=MSSQL" }, File.ReadAllLines(Path.Combine(install, ".env")));
 
             Assert.Contains("Version is up-to-date.", RunLanvoLix());
+        }
+
+        [Fact]
+        public void FileThatCannotBeReplacedFailsTheUpdateAndKeepsTheVersion()
+        {
+            File.WriteAllText(Path.Combine(release, "VERSION"), "2.0.0\n");
+            File.WriteAllText(Path.Combine(release, "tool.exe"), "new tool");
+            Directory.CreateDirectory(Path.Combine(install, "tool.exe"));
+            StartServer();
+
+            string output = RunLanvoLix();
+
+            Assert.Contains("Failed to replace " + Path.Combine(install, "tool.exe"), output);
+            Assert.DoesNotContain("Update completed", output);
+            Assert.Contains("VERSION=1.0.0", File.ReadAllLines(Path.Combine(install, ".env")));
         }
 
         [Fact]

@@ -73,8 +73,11 @@ namespace LanvoLix
                         }
                     }
 
-                    // Download and replace files
-                    await DownloadAndReplaceFiles(apiData);
+                    // Download and replace files; the version is written only when all of them were replaced
+                    if (!await DownloadAndReplaceFiles(apiData))
+                    {
+                        return;
+                    }
 
                     // Update .env file
                     UpdateEnvVersion(envFilePath, envLines, apiVersion);
@@ -237,7 +240,7 @@ namespace LanvoLix
         }
 
         // Download and replace files, including the Console folder
-        static async Task DownloadAndReplaceFiles(JObject apiData)
+        static async Task<bool> DownloadAndReplaceFiles(JObject apiData)
         {
             Console.WriteLine("Starting file download and replacement...");
 
@@ -250,7 +253,7 @@ namespace LanvoLix
                     foreach (var file in apiData["main"])
                     {
                         string fileName = file.ToString();
-                        string url = $"http://updates.example/api/v6/setups/{fileName}";
+                        string url = $"https://updates.example/api/v6/setups/{fileName}";
                         string destPath = Path.Combine(Directory.GetCurrentDirectory(), fileName);
                         if (!IsWithinDirectory(Directory.GetCurrentDirectory(), destPath))
                         {
@@ -273,7 +276,7 @@ namespace LanvoLix
                     foreach (var file in apiData["Console"])
                     {
                         string fileName = file.ToString();
-                        string url = $"http://updates.example/api/v6/setups/Console/{fileName}";
+                        string url = $"https://updates.example/api/v6/setups/Console/{fileName}";
                         string destPath = Path.Combine(consoleDir, fileName);
                         if (!IsWithinDirectory(consoleDir, destPath))
                         {
@@ -285,10 +288,12 @@ namespace LanvoLix
                     }
 
                     Console.WriteLine("File download and replacement completed.");
+                    return true;
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error during file replacement: " + ex.Message);
+                    return false;
                 }
             }
         }
@@ -319,11 +324,15 @@ namespace LanvoLix
                 File.WriteAllBytes(destPath, data);
                 Console.WriteLine("File downloaded successfully: " + destPath);
             }
-            catch (HttpRequestException)
+            catch (HttpRequestException ex)
             {
+                Console.WriteLine("Failed to download " + url + ": " + ex.Message);
+                throw;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine("Failed to replace " + destPath + ": " + ex.Message);
+                throw;
             }
         }
     }
