@@ -63,8 +63,9 @@ namespace BusyAutoSearchInvoice
             // Anything that does not parse as a whole number becomes the bare SQL word NULL. "=
             // NULL" is never true, so a bad number yields zero rows and the "no record" reply. A
             // parsed value is written back from the long, so only digits and a sign reach the
-            // query.
-            string safeInvoiceNumber = long.TryParse(messageTextRec.Trim(), out invoiceNumber) ? invoiceNumber.ToString() : "NULL";
+            // query, and it is quoted, so VchNo, a text column, is compared as text: a voucher
+            // number with letters or slashes would fail a conversion to a number.
+            string safeInvoiceNumber = long.TryParse(messageTextRec.Trim(), out invoiceNumber) ? "'" + invoiceNumber + "'" : "NULL";
 
             string invoiceSQL = @"
                 SELECT
