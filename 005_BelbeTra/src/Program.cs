@@ -260,9 +260,13 @@ namespace BelbeTra
                 // Capture output
                 process.OutputDataReceived += (sender, args) => AppendLog(args.Data);
                 // Data is null when the stream closes. That null is dropped for stdout by
-                // AppendLog's whitespace check. Here the "Error: " prefix keeps the message from
-                // being blank, so it is still written.
-                process.ErrorDataReceived += (sender, args) => AppendLog("Error: " + args.Data);
+                // AppendLog's whitespace check. Here the "Error: " prefix would keep the message
+                // from being blank, so the null and empty lines are skipped as for the service.
+                process.ErrorDataReceived += (sender, args) =>
+                {
+                    if (!string.IsNullOrEmpty(args.Data))
+                        AppendLog("Error: " + args.Data);
+                };
 
                 // Start the process
                 process.Start();
@@ -496,6 +500,11 @@ namespace BelbeTra
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                // The tray icon is not in components, and would stay in the tray after exit.
+                notifyIcon?.Dispose();
             }
             base.Dispose(disposing);
         }
