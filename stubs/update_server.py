@@ -40,7 +40,6 @@ class Handler(BaseHTTPRequestHandler):
         self.rfile = self.connection.makefile("rb")
         self.wfile = self.connection.makefile("wb", buffering=0)
         self.tls = True
-        self.close_connection = False
 
     def do_GET(self):
         if not self.tls:
