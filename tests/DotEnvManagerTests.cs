@@ -53,7 +53,7 @@ namespace Tests
             Assert.Equal(@"C:\Busy\Busy.exe", Field<TextBox>("txtBusyExePath").Text);
             Assert.Equal(@"D:\Data\Comp0001", Field<TextBox>("txtAccessPath").Text);
             Assert.Equal("abc=def", Field<TextBox>("txtAuthToken").Text);
-            Assert.Equal("Comp0001", Field<TextBox>("txtAppDataPath").Text);
+            Assert.Equal("Comp0001", Field<TextBox>("txtCompanyCode").Text);
             Assert.True(Field<Panel>("pnlAccess").Visible);
             Assert.False(Field<Panel>("pnlMSSQL").Visible);
             Assert.Empty(boxes.Texts);

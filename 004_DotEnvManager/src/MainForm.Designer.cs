@@ -139,16 +139,16 @@ namespace DotEnvManager
             this.Controls.Add(this.txtAuthToken);
 
 
-            // APP DATA PATH
-            var lblAppDataPath = new System.Windows.Forms.Label();
-            lblAppDataPath.Text = "Company Code:";
-            lblAppDataPath.Location = new System.Drawing.Point(20, 380);
-            this.Controls.Add(lblAppDataPath);
+            // COMPANY CODE
+            var lblCompanyCode = new System.Windows.Forms.Label();
+            lblCompanyCode.Text = "Company Code:";
+            lblCompanyCode.Location = new System.Drawing.Point(20, 380);
+            this.Controls.Add(lblCompanyCode);
 
-            this.txtAppDataPath = new System.Windows.Forms.TextBox();
-            this.txtAppDataPath.Location = new System.Drawing.Point(200, 380);
-            this.txtAppDataPath.Width = 250;
-            this.Controls.Add(this.txtAppDataPath);
+            this.txtCompanyCode = new System.Windows.Forms.TextBox();
+            this.txtCompanyCode.Location = new System.Drawing.Point(200, 380);
+            this.txtCompanyCode.Width = 250;
+            this.Controls.Add(this.txtCompanyCode);
 
             // SAVE BUTTON
             this.btnSaveEnv.Text = "Save Config";

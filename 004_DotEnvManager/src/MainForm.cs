@@ -14,10 +14,10 @@ namespace DotEnvManager
         private Dictionary<string, string> envData = new Dictionary<string, string>();
         private ComboBox cmbAppMode;
         private ComboBox cmbMode;
-        private TextBox txtBusyExePath, txtMSSQLServer, txtMSSQLPassword, txtAccessPath, txtFinancialYear, txtTimeDivision, txtAppDataPath;
+        private TextBox txtBusyExePath, txtMSSQLServer, txtMSSQLPassword, txtAccessPath, txtFinancialYear, txtTimeDivision, txtCompanyCode;
         private Button btnSaveEnv, btnBrowseBusyExePath, btnBrowseAccessPath;
         private Panel pnlMSSQL, pnlAccess;
-        private Label lblAppMode, lblMode, lblBusyExePath, lblMSSQLServer, lblMSSQLPassword, lblAccessPath, lblFinancialYear, lblTimeDivision, lblAppDataPath;
+        private Label lblAppMode, lblMode, lblBusyExePath, lblMSSQLServer, lblMSSQLPassword, lblAccessPath, lblFinancialYear, lblTimeDivision, lblCompanyCode;
         private TextBox txtAuthToken;
         private Label lblAuthToken;
 
@@ -97,8 +97,7 @@ namespace DotEnvManager
             txtFinancialYear.Text = envData.ContainsKey("FINANCIAL_YEAR_LAST_DIGITS") ? envData["FINANCIAL_YEAR_LAST_DIGITS"] : "";
             txtTimeDivision.Text = envData.ContainsKey("TIME_DIVISION_MINUTES") ? envData["TIME_DIVISION_MINUTES"] : "";
             txtAuthToken.Text = envData.ContainsKey("AUTH_TOKEN") ? envData["AUTH_TOKEN"] : "";
-            // BUSY_COMPANY_CODE is shown in txtAppDataPath, which is labelled "Company Code".
-            txtAppDataPath.Text = envData.ContainsKey("BUSY_COMPANY_CODE") ? envData["BUSY_COMPANY_CODE"] : "";
+            txtCompanyCode.Text = envData.ContainsKey("BUSY_COMPANY_CODE") ? envData["BUSY_COMPANY_CODE"] : "";
         }
 
         private void BtnSaveEnv_Click(object sender, EventArgs e)
@@ -124,8 +123,7 @@ namespace DotEnvManager
             envData["FINANCIAL_YEAR_LAST_DIGITS"] = txtFinancialYear.Text;
             envData["TIME_DIVISION_MINUTES"] = txtTimeDivision.Text;
             envData["AUTH_TOKEN"] = txtAuthToken.Text;
-            // This writes the same company code key that was read into txtAppDataPath.
-            envData["BUSY_COMPANY_CODE"] = txtAppDataPath.Text;
+            envData["BUSY_COMPANY_CODE"] = txtCompanyCode.Text;
 
             SaveEnvFile(envFilePath);
         }
