@@ -139,7 +139,7 @@ namespace Tests
                 .Select(int.Parse).ToArray();
             int[] before = managers();
 
-            Click("btnDashboard");
+            Click("btnConfig");
 
             Assert.True(Helpers.WaitFor(() => managers().Except(before).Any()));
             startedPids.AddRange(managers().Except(before));

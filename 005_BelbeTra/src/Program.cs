@@ -72,7 +72,7 @@ namespace BelbeTra
 
         private System.Windows.Forms.Button btnStart;
         private System.Windows.Forms.Button btnStop;
-        private System.Windows.Forms.Button btnDashboard;
+        private System.Windows.Forms.Button btnConfig;
         private System.Windows.Forms.Button btnAddToStartup;
         private System.Windows.Forms.RichTextBox richTextBoxLogs;
         private System.ComponentModel.IContainer components = null;
@@ -412,8 +412,8 @@ namespace BelbeTra
             }
         }
 
-        // Event for the "Dashboard" button
-        private void BtnDashboard_Click(object sender, EventArgs e)
+        // Event for the "Config" button
+        private void BtnConfig_Click(object sender, EventArgs e)
         {
             try
             {
@@ -514,7 +514,7 @@ namespace BelbeTra
         {
             this.btnStart = new System.Windows.Forms.Button();
             this.btnStop = new System.Windows.Forms.Button();
-            this.btnDashboard = new System.Windows.Forms.Button();
+            this.btnConfig = new System.Windows.Forms.Button();
             this.btnAddToStartup = new System.Windows.Forms.Button();
             this.richTextBoxLogs = new System.Windows.Forms.RichTextBox();
             this.SuspendLayout();
@@ -543,13 +543,13 @@ namespace BelbeTra
             this.richTextBoxLogs.ScrollBars = RichTextBoxScrollBars.Vertical;
             this.richTextBoxLogs.Text = "Logs will appear here...";
 
-            // btnDashboard
-            this.btnDashboard.Location = new System.Drawing.Point(270, 20);
-            this.btnDashboard.Name = "btnDashboard";
-            this.btnDashboard.Size = new System.Drawing.Size(100, 30);
-            this.btnDashboard.Text = "Config";
-            this.btnDashboard.UseVisualStyleBackColor = true;
-            this.btnDashboard.Click += new System.EventHandler(this.BtnDashboard_Click);
+            // btnConfig
+            this.btnConfig.Location = new System.Drawing.Point(270, 20);
+            this.btnConfig.Name = "btnConfig";
+            this.btnConfig.Size = new System.Drawing.Size(100, 30);
+            this.btnConfig.Text = "Config";
+            this.btnConfig.UseVisualStyleBackColor = true;
+            this.btnConfig.Click += new System.EventHandler(this.BtnConfig_Click);
 
             // btnAddToStartup
             this.btnAddToStartup.Location = new System.Drawing.Point(50, 280);
@@ -563,7 +563,7 @@ namespace BelbeTra
             this.ClientSize = new System.Drawing.Size(400, 350);
             this.Controls.Add(this.btnStart);
             this.Controls.Add(this.btnStop);
-            this.Controls.Add(this.btnDashboard);
+            this.Controls.Add(this.btnConfig);
             this.Controls.Add(this.btnAddToStartup);
             this.Controls.Add(this.richTextBoxLogs);
             this.Resize += new System.EventHandler(this.MainForm_Resize);
