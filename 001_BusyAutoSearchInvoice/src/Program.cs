@@ -133,7 +133,7 @@ namespace BusyAutoSearchInvoice
                     string invoiceFilePath = Path.Combine(invoiceDirectoryPath, partyName + "_" + vchno + "_invoice");
                     // Errors and a false result are only logged here, so the send below still runs
                     // and can fail when it opens a PDF that was not created.
-                    Program.GenerateInvoicePDF(g_FI, vchcode, invoiceFilePath, invoiceFormatName);
+                    GenerateInvoicePDF(g_FI, vchcode, invoiceFilePath, invoiceFormatName);
 
                     string pdfFilePath = invoiceFilePath + ".pdf";
                     Console.WriteLine("PDF file path: " + pdfFilePath);
