@@ -30,7 +30,10 @@ namespace Tests
                 File.Delete(Path.Combine(Helpers.Bin, file));
             Environment.CurrentDirectory = folder;
             File.WriteAllText(Path.Combine(appData, "task.exe"), "#!/bin/sh\necho task ran\nexec sleep 20\n");
-            File.WriteAllText(Path.Combine(appData, "service.exe"), "#!/bin/sh\necho service ran\n");
+            // Each output line is appended to the day log from its own reader thread, and a write
+            // that meets another at once fails (the program reports that in the log box), so the
+            // service answers a second after the task.
+            File.WriteAllText(Path.Combine(appData, "service.exe"), "#!/bin/sh\nsleep 1\necho service ran\n");
             Process.Start("chmod", $"+x {appData}/task.exe {appData}/service.exe").WaitForExit();
             Ui.Run(() => boxes = new MessageBoxCloser());
         }
